@@ -711,6 +711,7 @@ namespace GeneralCalendarApp
                 if (httpResp != null)
                 {
                     errMsg = string.Format("HTTP {0} ({1})", (int)httpResp.StatusCode, httpResp.StatusDescription);
+                    httpResp.Close();
                 }
                 return _serializer.Serialize(new Dictionary<string, object>
                 {
@@ -798,6 +799,7 @@ namespace GeneralCalendarApp
                 if (httpResp != null)
                 {
                     errMsg = string.Format("HTTP {0} ({1})", (int)httpResp.StatusCode, httpResp.StatusDescription);
+                    httpResp.Close();
                 }
                 return _serializer.Serialize(new Dictionary<string, object>
                 {
@@ -873,8 +875,9 @@ namespace GeneralCalendarApp
 
         /// <summary>
         /// Always returns a dictionary with settings and schedules objects. A missing file is
-        /// created from defaults. Unreadable or null content returns defaults without touching the
-        /// file. Missing or wrongly typed parts are replaced only in the returned dictionary.
+        /// created from defaults. Null content returns defaults without touching the file, and
+        /// unreadable content throws. Missing or wrongly typed parts are replaced only in the
+        /// returned dictionary.
         /// </summary>
         private Dictionary<string, object> ReadDataDictionary()
         {
@@ -908,7 +911,9 @@ namespace GeneralCalendarApp
                 }
                 catch
                 {
-                    return GetDefaultDataDictionary();
+                    // A file that cannot be read or parsed is not replaced by defaults, so a save
+                    // fails as a 500 instead of overwriting the stored data.
+                    throw;
                 }
             }
         }

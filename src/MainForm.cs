@@ -492,7 +492,17 @@ namespace GeneralCalendarApp
             }
 
             string action = Convert.ToString(payload["action"]);
-            Dictionary<string, object> data = ReadDataDictionary();
+            Dictionary<string, object> data;
+            try
+            {
+                data = ReadDataDictionary();
+            }
+            catch when (action == "restore_backup" || action == "fetch_remote" || action == "post_remote")
+            {
+                // These actions keep nothing from an unreadable file, so they go on from defaults
+                // and can repair it; the saves that merge into the stored data fail instead.
+                data = GetDefaultDataDictionary();
+            }
             // ReadDataDictionary always supplies a schedules key, so this indexer finds it on
             // every path.
             Dictionary<string, object> schedules = data["schedules"] as Dictionary<string, object>;

@@ -349,7 +349,7 @@ namespace GeneralCalendarApp
             }
             catch (Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show(string.Concat("アプリの初期化中にエラーが発生しました:\n", ex.Message), "エラー", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                System.Windows.Forms.MessageBox.Show("アプリの初期化中にエラーが発生しました:\n" + ex.Message, "エラー", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
         }
 
@@ -714,10 +714,10 @@ namespace GeneralCalendarApp
                 var responseObj = new Dictionary<string, object> { { "status", "ok" }, { "data", normalizedData } };
                 return _serializer.Serialize(responseObj);
             }
-            catch (WebException cont)
+            catch (WebException webEx)
             {
-                string errMsg = cont.Message;
-                var httpResp = cont.Response as HttpWebResponse;
+                string errMsg = webEx.Message;
+                var httpResp = webEx.Response as HttpWebResponse;
                 if (httpResp != null)
                 {
                     errMsg = string.Format("HTTP {0} ({1})", (int)httpResp.StatusCode, httpResp.StatusDescription);
@@ -802,10 +802,10 @@ namespace GeneralCalendarApp
 
                 return responseText;
             }
-            catch (WebException cont)
+            catch (WebException webEx)
             {
-                string errMsg = cont.Message;
-                var httpResp = cont.Response as HttpWebResponse;
+                string errMsg = webEx.Message;
+                var httpResp = webEx.Response as HttpWebResponse;
                 if (httpResp != null)
                 {
                     errMsg = string.Format("HTTP {0} ({1})", (int)httpResp.StatusCode, httpResp.StatusDescription);

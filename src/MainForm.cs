@@ -893,38 +893,29 @@ namespace GeneralCalendarApp
         {
             lock (_fileLock)
             {
-                try
+                if (!System.IO.File.Exists(_jsonFilePath))
                 {
-                    if (!System.IO.File.Exists(_jsonFilePath))
-                    {
-                        var def = GetDefaultDataDictionary();
-                        WriteDataDictionary(def);
-                        return def;
-                    }
-
-                    string json = System.IO.File.ReadAllText(_jsonFilePath, Encoding.UTF8);
-                    var dict = _serializer.Deserialize<Dictionary<string, object>>(json);
-                    // JSON null yields null and falls back to defaults; the file stays as it is
-                    // until a later save writes data built on those defaults.
-                    if (dict == null) return GetDefaultDataDictionary();
-
-                    if (!dict.ContainsKey("settings") || !(dict["settings"] is Dictionary<string, object>))
-                    {
-                        dict["settings"] = GetDefaultDataDictionary()["settings"];
-                    }
-                    if (!dict.ContainsKey("schedules") || !(dict["schedules"] is Dictionary<string, object>))
-                    {
-                        dict["schedules"] = new Dictionary<string, object>();
-                    }
-
-                    return dict;
+                    var def = GetDefaultDataDictionary();
+                    WriteDataDictionary(def);
+                    return def;
                 }
-                catch
+
+                string json = System.IO.File.ReadAllText(_jsonFilePath, Encoding.UTF8);
+                var dict = _serializer.Deserialize<Dictionary<string, object>>(json);
+                // JSON null yields null and falls back to defaults; the file stays as it is
+                // until a later save writes data built on those defaults.
+                if (dict == null) return GetDefaultDataDictionary();
+
+                if (!dict.ContainsKey("settings") || !(dict["settings"] is Dictionary<string, object>))
                 {
-                    // A file that cannot be read or parsed is not replaced by defaults, so a save
-                    // fails as a 500 instead of overwriting the stored data.
-                    throw;
+                    dict["settings"] = GetDefaultDataDictionary()["settings"];
                 }
+                if (!dict.ContainsKey("schedules") || !(dict["schedules"] is Dictionary<string, object>))
+                {
+                    dict["schedules"] = new Dictionary<string, object>();
+                }
+
+                return dict;
             }
         }
 
